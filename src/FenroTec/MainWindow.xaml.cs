@@ -9,9 +9,7 @@ using System.Windows.Shapes;
 using Xceed.Wpf.Toolkit;
 using System.Windows.Interop;
 using FenroTec.common;
-using FenroTec.Config;
 using FenroTec.Documents;
-using FenroTec.ExportTools;
 using Color = System.Windows.Media.Color;
 
 
@@ -41,9 +39,7 @@ namespace FenroTec
         public static void Log(string message)
         {
             EnsureLogFile();
-            // "hh" is the 12-hour clock with no AM/PM marker, so morning and afternoon entries
-            // print the same hour.
-            var msg = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss,ffffff ")+ message;
+            var msg = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss,ffffff ")+ message;
             Console.WriteLine(msg);
             if (sw != null)
             {
@@ -79,5 +75,48 @@ namespace FenroTec
 
     public class Conform
     {
+    }
+
+    /// <summary>
+    /// Logique d'interaction pour MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private ViewModels.MainViewModel ViewModel;
+
+        public MainWindow(string baseFolder)
+        {
+            InitializeComponent();
+            ViewModel = new ViewModels.MainViewModel(Dispatcher, baseFolder);
+            ViewModel.MainWindow = this;
+            ViewModel.Tabs = Tabs;
+            ViewModel.ChartGraph = ChartGraph;
+            DataContext = ViewModel;
+        }
+
+        /// <summary>
+        /// Opens a saved session file, as the load button does after its file dialog.
+        /// </summary>
+        public async void LoadCampaign(string fileName)
+        {
+            await ViewModel.LoadContext(fileName);
+        }
+
+        /// <summary>
+        /// The ports are listed again each time the list opens, keeping the selected one.
+        /// </summary>
+        private void Ports_DropDownOpened(object sender, EventArgs e)
+        {
+            ViewModel.RefreshCOMSerial(false);
+        }
+
+        /// <summary>
+        /// The dialogs kept by the model are only hidden, so they would keep the program alive
+        /// after the main window closes; the program is ended here.
+        /// </summary>
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            Application.Current.Shutdown();
+        }
     }
 }

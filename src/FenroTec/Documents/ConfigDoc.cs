@@ -44,7 +44,7 @@ namespace FenroTec.Documents
         {
             if (data.Length >= 119)
             {
-                Serie = data.Substring(4, 22);
+                Serie = data.Substring(4, 22).Trim();
                 Version = data.Substring(27, 4);
                 Site = data.Substring(32, 30).Trim();
                 Operateur = data.Substring(63, 20).Trim();

@@ -168,8 +168,7 @@ namespace FenroTec.Documents
 
                 V1V2 = -RadToDeg(Math.Atan2(SinV1V2, CosV1V2));
                 V2V3 = -RadToDeg(Math.Atan2(SinV2V3, CosV2V3));
-                // Unlike the other two phase-to-phase angles, this one is not negated.
-                V3V1 = RadToDeg(Math.Atan2(SinV3V1, CosV3V1));
+                V3V1 = -RadToDeg(Math.Atan2(SinV3V1, CosV3V1));
 
                 // currentInvert needs at least three entries. A nonzero entry flips that phase's
                 // current, which inverts its angle, P and Q. This happens before scaling, and S is

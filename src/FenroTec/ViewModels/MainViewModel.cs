@@ -27,7 +27,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Xceed.Wpf.Toolkit;
-using LiveCharts.Defaults;
 using LiveCharts.Geared;
 using MessageBox = System.Windows.MessageBox;
 using Application = System.Windows.Application;
@@ -890,7 +889,7 @@ namespace FenroTec.ViewModels
             // keeps counting past 300, so frame 301 reuses slot 0.
             if (AverageWindow != null)
             {
-                ArrayMesures[AvgFramesReceived % 300].LoadFromA01(frame, ConfigDoc, FresnelCurrentInv);
+                ArrayMesures[AvgFramesReceived % 300].LoadFromA01(frame, LastReadConf, FresnelCurrentInv);
                 AvgFramesReceived++;
             }
         }
@@ -1320,9 +1319,7 @@ namespace FenroTec.ViewModels
             paragraph.AddLineBreak();
             paragraph.AddText("Adresse :\t\t" + contact.Address1);
             paragraph.AddLineBreak();
-            // Only an exactly empty Address2 is skipped. A null value still produces the extra
-            // indented line.
-            if (contact.Address2 != String.Empty)
+            if (!String.IsNullOrEmpty(contact.Address2))
             {
                 paragraph.AddText("\t\t\t" + contact.Address2);
                 paragraph.AddLineBreak();
@@ -1988,7 +1985,7 @@ namespace FenroTec.ViewModels
                     gfx.DrawLine(pen, 40, 400, 560, 400);
                     gfx.DrawLine(pen, 300, 140, 300, 660);
 
-                    XFont xfont = new XFont("Times New Roman", 12, XFontStyle.Regular);
+                    XFont xfont = new XFont("Times New Roman", 12, XFontStyleEx.Regular);
 
                     // Mirrors FresnelOffset in RefreshFresnel, since the PDF is drawn
                     // independently of the on-screen canvas.
@@ -2018,7 +2015,8 @@ namespace FenroTec.ViewModels
                     XColor[] Colors = new XColor[6];
                     for (int i = 0; i < 6; i++)
                     {
-                        Colors[i] = XColor.FromArgb(ParamFresnel.ColorList[i]);
+                        Color color = ParamFresnel.ColorList[i];
+                        Colors[i] = XColor.FromArgb(color.A, color.R, color.G, color.B);
                     }
 
                     // Voltage arrows are thick with filled heads. The loop below draws currents
@@ -2095,7 +2093,7 @@ namespace FenroTec.ViewModels
 
                 if (RapportDoc.ElementOnde)
                 {
-                    XFont xfont = new XFont("Arial", 10, XFontStyle.Regular);
+                    XFont xfont = new XFont("Arial", 10, XFontStyleEx.Regular);
                     // The waveform section is built last in GenerateReport, so its chart is on the
                     // last page. The current axis is drawn there by hand next to the chart.
                     XGraphics gfx = XGraphics.FromPdfPage(pdfRenderer.PdfDocument.Pages[pdfRenderer.PdfDocument.Pages.Count - 1]);
@@ -3103,6 +3101,9 @@ namespace FenroTec.ViewModels
             {
                 return;
             }
+
+            // Past 300 frames the ring holds the last 300, so only the filled slots are averaged.
+            AvgFramesReceived = Math.Min(AvgFramesReceived, 300);
 
             AvgMesuresDoc = new MesuresDoc();
 

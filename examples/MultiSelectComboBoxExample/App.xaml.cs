@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MultiSelectComboBoxExample
+{
+    public partial class App : Application
+    {
+    }
+}
