@@ -30,17 +30,19 @@ namespace FenroTec.Tests
     public class FrameTests
     {
         [Fact]
-        public void Crc_IsCcittFalse()
+        public void IsFrameValid_AcceptsTheFixedFrames()
         {
-            Assert.Equal(0x29B1, CRC.Calcul("123456789", 9));
-            Assert.Equal(0x29B1, CRC.Calcul(new StringBuilder("123456789ABC"), 9));
+            string[] frames = { "CFG c65d\r", "A01 005f\r", "F01 012b\r", "F02 01DB\r", "F03 004B\r",
+                                "F04 027B\r", "F05 03EB\r", "F06 031B\r", "AJ5 2346\r", "AJ1 2186\r" };
+
+            Assert.All(frames, frame => Assert.True(ComVBP.IsFrameValid(frame), frame));
         }
 
         [Fact]
         public void IsFrameValid_AcceptsASentFrame_InEitherCase()
         {
-            string lower = Frames.Close("NSE VB-0042");
-            string upper = Frames.Close("NSE VB-0042", "X4");
+            string lower = Frames.Close("NSE VB-0040");
+            string upper = Frames.Close("NSE VB-0040", "X4");
 
             Assert.NotEqual(lower, upper);
             Assert.True(ComVBP.IsFrameValid(lower));

@@ -3,8 +3,9 @@ using System.Text;
 namespace FenroTec.common
 {
     /// <summary>
-    /// CRC-16/CCITT-FALSE (polynomial 0x1021, initial value 0xFFFF, no reflection, no final XOR)
-    /// over the first length characters, each taken as its ASCII byte as the frame is sent.
+    /// CRC-16/MODBUS (reflected polynomial 0xA001, initial value 0xFFFF, no final XOR) over the
+    /// first length characters, each taken as its ASCII byte as the frame is sent, returned with
+    /// its two bytes swapped, so that its four hex digits read low byte first, as frames carry it.
     /// </summary>
     public static class CRC
     {
@@ -13,13 +14,13 @@ namespace FenroTec.common
             ushort crc = 0xFFFF;
             foreach (byte b in Encoding.ASCII.GetBytes(data.Substring(0, length)))
             {
-                crc ^= (ushort)(b << 8);
+                crc ^= b;
                 for (int bit = 0; bit < 8; bit++)
                 {
-                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
+                    crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
                 }
             }
-            return crc;
+            return (ushort)((crc << 8) | (crc >> 8));
         }
 
         public static ushort Calcul(StringBuilder data, int length)
