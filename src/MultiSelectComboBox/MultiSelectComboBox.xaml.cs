@@ -46,14 +46,16 @@ namespace MultiSelectComboBox
         }
 
         /// <summary>
-        /// Changing ItemsSource rebuilds every node unchecked, so any earlier selection is lost
-        /// until SelectedItems is set again.
+        /// Changing ItemsSource rebuilds every node, then checks again those in SelectedItems and
+        /// refreshes the text.
         /// </summary>
         private static void OnItemsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             // The callback is registered only on this type, so the cast holds.
             var multiSelectCombo = (MultiSelectComboBox)d;
             multiSelectCombo.DisplayInControl();
+            multiSelectCombo.SelectNodes();
+            multiSelectCombo.SetText();
         }
         #endregion
 
@@ -124,13 +126,17 @@ namespace MultiSelectComboBox
 
        
         /// <summary>
-        /// This only sets nodes to checked and never clears them, so entries missing from
-        /// SelectedItems keep their current state; unknown keys are ignored.
+        /// Entries missing from SelectedItems are unchecked and unknown keys are ignored; "Tous" is
+        /// checked only when every real item is.
         /// </summary>
         private void SelectNodes()
         {
             if (SelectedItems == null)
                 return;
+            foreach (var item in _nodeList)
+            {
+                item.IsSelected = false;
+            }
             foreach (var keyValue in SelectedItems)
             {
                 var node = _nodeList.FirstOrDefault(i => i.Title == keyValue.Key);
@@ -138,6 +144,11 @@ namespace MultiSelectComboBox
                 {
                     node.IsSelected = true;
                 }
+            }
+            var allitem = _nodeList.FirstOrDefault(i => i.Title == "Tous");
+            if (allitem != null)
+            {
+                allitem.IsSelected = _nodeList.Count(i => i.IsSelected) == _nodeList.Count - 1;
             }
         }
 
@@ -166,7 +177,8 @@ namespace MultiSelectComboBox
         private void DisplayInControl()
         {
             _nodeList.Clear();
-            // ItemsSource is read with no null check, so setting it to null throws here.
+            if (ItemsSource == null)
+                return;
             if(ItemsSource.Count>0)
             _nodeList.Add(new Node("Tous"));
             foreach (var keyValue in ItemsSource)

@@ -192,7 +192,7 @@ namespace FenroTec.ViewModels
         /// <summary>
         /// Validates the form and queues programming. The PRG frame itself is sent by the next
         /// serialSends_Tick from OldConf. int.Parse throws on empty or non-numeric fields, and the
-        /// catch then drops the request silently.
+        /// catch then drops the request with an error message.
         /// </summary>
         private async Task CommandPRG(object param)
         {
@@ -228,6 +228,7 @@ namespace FenroTec.ViewModels
             }
             catch (Exception)
             {
+                MessageBox.Show("Les valeurs des transformateurs doivent être des nombres entiers", "Valeur incorrecte", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -261,7 +262,10 @@ namespace FenroTec.ViewModels
             string frame = Encoding.Default.GetString(buffer, 0, 119);
 
             // Check frame
-            ComVBP.IsFrameValid(frame);
+            if (!ComVBP.IsFrameValid(frame))
+            {
+                return;
+            }
 
             // Update config pour le marquage avant envoi PRG 
             LastReadConf.LoadFromCFG(frame);
@@ -2637,7 +2641,7 @@ namespace FenroTec.ViewModels
         {
             CommentWindow win = new CommentWindow();
             win.Comment.Focus();
-            if (win.ShowDialog().HasValue)
+            if (win.ShowDialog() == true)
             {
                 ContextComment = win.Comment.Text;
 
@@ -2666,9 +2670,9 @@ namespace FenroTec.ViewModels
         /// The port is closed before the state is captured, so no frame changes the documents while
         /// they are serialized.
         /// </summary>
-        private void SaveContext(String fileName)
+        private async void SaveContext(String fileName)
         {
-            Deconnexion(null);
+            await Deconnexion(null);
 
             var ctx = new ContextDoc();
 
@@ -2798,6 +2802,7 @@ namespace FenroTec.ViewModels
         private void CancelAvg(object param)
         {
             AverageWindow.Close();
+            AverageWindow = null;
             AverageTimer.Stop();
             AveragePossible = true;
             AvgFramesReceived = 0;
@@ -3029,6 +3034,7 @@ namespace FenroTec.ViewModels
             }
             catch (Exception)
             {
+                cmdHash = 0;
             }
         }
 
