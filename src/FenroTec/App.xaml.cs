@@ -7,7 +7,7 @@ using System.Windows.Threading;
 namespace FenroTec
 {
     /// <summary>
-    /// Interakční logika pro App.xaml
+    /// Logique d'interaction pour App.xaml
     /// </summary>
     public partial class App : Application
     {

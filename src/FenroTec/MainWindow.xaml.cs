@@ -52,9 +52,8 @@ namespace FenroTec
 
         public static Stream GetStreamFromResource(string path)
         {
-            var _assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var resources = _assembly.GetManifestResourceNames();
-            return _assembly.GetManifestResourceStream(path);
+            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+            return assembly.GetManifestResourceStream(path);
         }
     }
 

@@ -957,12 +957,12 @@ namespace FenroTec.ViewModels
 
         public void InitGraphique()
         {
-            var dayOrderMapper = Mappers
+            var sampleMapper = Mappers
                 .Xy<KeyValuePair<int, double>>()
-                .X(dateModel => dateModel.Key)
-                .Y(dateModel => dateModel.Value);
+                .X(sample => sample.Key)
+                .Y(sample => sample.Value);
 
-            SeriesGraph = new SeriesCollection(dayOrderMapper);
+            SeriesGraph = new SeriesCollection(sampleMapper);
 
             System.Windows.Media.SolidColorBrush strokeBrush = new System.Windows.Media.SolidColorBrush(Color.FromRgb(0, 0, 0));
 
@@ -2594,9 +2594,9 @@ namespace FenroTec.ViewModels
         {
             var bmp = new RenderTargetBitmap(width, (int)visual.ActualHeight + heightOffset, 96, 96, PixelFormats.Pbgra32);
             bmp.Render(visual);
-            var crop = BitmapFrame.Create(bmp);
+            var frame = BitmapFrame.Create(bmp);
             var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(crop);
+            encoder.Frames.Add(frame);
 
             var stream = File.Create(fileName);
             encoder.Save(stream);
