@@ -41,8 +41,8 @@ namespace FenroTec
                 MessageBoxImage.Hand);
             // The path is relative to the current directory, which may differ from the folder of
             // the executable.
-            File.AppendAllText($"./error.log", DateTime.Now.ToString() + Environment.NewLine);
-            File.AppendAllText($"./error.log", e.Exception.Message + Environment.NewLine);
+            File.AppendAllText("./error.log", DateTime.Now.ToString() + Environment.NewLine);
+            File.AppendAllText("./error.log", e.Exception.Message + Environment.NewLine);
             if (result == MessageBoxResult.No)
             {
                 this.Shutdown();

@@ -48,8 +48,6 @@ namespace FenroTec.Documents
                 Version = data.Substring(27, 4);
                 Site = data.Substring(32, 30).Trim();
                 Operateur = data.Substring(63, 20).Trim();
-                // This character is read but never stored.
-                string noSec = data.Substring(84, 1);
                 Branchement = data.Substring(86, 1);
                 // The ratio primaries are reparsed to drop leading zeros, for example "000400"
                 // becomes "400". A non-numeric field throws FormatException.

@@ -154,9 +154,9 @@ namespace FenroTec.Documents
                 double.TryParse(conf.TIPrim, NumberStyles.Any, CultureInfo.InvariantCulture, out double tip);
                 // A secondary code of "1" means a 5 A secondary; any other code is treated as 1 A.
                 // For example 400 with code "1" gives a ratio of 80.
-                double secTI = 1f;
+                double secTI = 1;
                 if (conf.TISec == "1")
-                    secTI = 5f;
+                    secTI = 5;
                 double coefTI = tip / secTI;
 
                 // The angle comes from atan2 of the sine and cosine, so it covers the full range
@@ -204,9 +204,9 @@ namespace FenroTec.Documents
                 I2 = I2 * coefTI;
                 I3 = I3 * coefTI;
                 double.TryParse(conf.TIPrimI4, NumberStyles.Any, CultureInfo.InvariantCulture, out double tip4);
-                double secTI4 = 1f;
+                double secTI4 = 1;
                 if (conf.TISecI4 == "1")
-                    secTI4 = 5f;
+                    secTI4 = 5;
                 // I4 has its own ratio, so it can use a transformer different from the phase
                 // currents.
                 double coefTI4 = tip4 / secTI4;
@@ -245,8 +245,7 @@ namespace FenroTec.Documents
 
         public double RadToDeg(double value)
         {
-            // Uses 180f; the float is widened to double, and 180 is exact in both types.
-            return value * 180f / Math.PI;
+            return value * 180 / Math.PI;
         }
 
         /// <summary>

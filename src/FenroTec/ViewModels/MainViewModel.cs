@@ -449,10 +449,10 @@ namespace FenroTec.ViewModels
         {
             AjustageDoc.LoadFromAJ15(buffer);
             OnPropertyChanged("AjustageDoc");
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 this.LoadingWindow.Close();
-            }));
+            });
         }
 
         private int[] FresnelCurrentInv;
@@ -684,11 +684,8 @@ namespace FenroTec.ViewModels
         /// </summary>
         private Point PolarToCartesian(int angle, int radius)
         {
-            double y, x;
             double rAngle = Math.PI / 180 * (angle - 90);
-            x = (int)(radius * Math.Cos(rAngle));
-            y = (int)(radius * Math.Sin(rAngle));
-            return new Point((int)x, (int)y);
+            return new Point((int)(radius * Math.Cos(rAngle)), (int)(radius * Math.Sin(rAngle)));
         }
 
         private void ResetFresnel(object param)
@@ -1002,7 +999,7 @@ namespace FenroTec.ViewModels
         {
             // Called from CommandA01Received on the serial thread. Chart axes must be changed on
             // the UI thread.
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 // The voltage axis is ±(2·VMax) rounded to the nearest 100. VMax = 230 gives 460 →
                 // 4.6 → 5 → ±500. Math.Round uses banker's rounding, so 2·VMax = 450 gives ±400.
@@ -1027,7 +1024,7 @@ namespace FenroTec.ViewModels
                 ChartGraph.AxisY[1].LabelFormatter = value => AxisFormatter(value);
 
                 ChartGraph.AxisX[0].LabelFormatter = value => AxisXFormatter(value);
-            }));
+            });
         }
 
 
@@ -1051,7 +1048,7 @@ namespace FenroTec.ViewModels
         {
             for (int i = 0; i < 6; i++)
             {
-                var serie = ((LineSeries)SeriesGraph[i]);
+                var serie = (LineSeries)SeriesGraph[i];
                 serie.Stroke = new System.Windows.Media.SolidColorBrush(ParamFresnel.ColorList[i]);
                 this.GraphActiveSeries[i] = ParamFresnel.ActiveList[i];
                 if (!GraphActiveSeries[i])
@@ -1070,7 +1067,7 @@ namespace FenroTec.ViewModels
             for (int i = 0; i < 6; i++)
             {
                 int idx = i;
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     var serie = (LineSeries)SeriesGraph[idx];
 
@@ -1090,7 +1087,7 @@ namespace FenroTec.ViewModels
                     {
                         graphValues.AddRange(ScrapObjectList);
                     }
-                }));
+                });
             }
         }
 
@@ -1147,7 +1144,7 @@ namespace FenroTec.ViewModels
 
             // The chart belongs to the UI thread while this handler runs on the serial thread, so
             // the series update is marshalled through the Dispatcher.
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 var graphValues = ((LineSeries)SeriesGraph[index]).Values as GearedValues<KeyValuePair<int, double>>;
 
@@ -1185,7 +1182,7 @@ namespace FenroTec.ViewModels
                 {
                     graphValues.AddRange(ScrapObjectList);
                 }
-            }));
+            });
         }
 
         private async Task CommandF0x(object param)
@@ -1529,8 +1526,6 @@ namespace FenroTec.ViewModels
             row.Cells[1].AddParagraph("Voie 2");
             row.Cells[2].AddParagraph("Voie 3");
             row.Cells[3].AddParagraph("Voie 4");
-
-            String sV1 = MesuresDoc.FormatHighValue(MesuresDoc.V1, "V");
 
             row = table.AddRow();
             row.Height = Unit.FromCentimeter(0.5);
