@@ -652,7 +652,7 @@ namespace FenroTec.ViewModels
             MesuresDoc = new MesuresDoc();
 
             ArrayMesures = new MesuresDoc[300];
-            for (int i = 0; i < 300; i++)
+            for (int i = 0; i < ArrayMesures.Length; i++)
             {
                 ArrayMesures[i] = new MesuresDoc();
             }
@@ -890,7 +890,7 @@ namespace FenroTec.ViewModels
             // keeps counting past 300, so frame 301 reuses slot 0.
             if (AverageWindow != null)
             {
-                ArrayMesures[AvgFramesReceived % 300].LoadFromA01(frame, LastReadConf, FresnelCurrentInv);
+                ArrayMesures[AvgFramesReceived % ArrayMesures.Length].LoadFromA01(frame, LastReadConf, FresnelCurrentInv);
                 AvgFramesReceived++;
             }
         }
@@ -963,7 +963,7 @@ namespace FenroTec.ViewModels
 
             System.Windows.Media.SolidColorBrush strokeBrush = new System.Windows.Media.SolidColorBrush(Color.FromRgb(0, 0, 0));
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < SeriesCount; i++)
             {
                 SeriesGraph.Add(new GLineSeries
                 {
@@ -978,7 +978,7 @@ namespace FenroTec.ViewModels
                 });
             }
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < SeriesCount; i++)
             {
                 String unit = SeriesUnit[i];
                 ((LineSeries)SeriesGraph[i]).Values.Add(new KeyValuePair<int, double>(0, 0));
@@ -1046,7 +1046,7 @@ namespace FenroTec.ViewModels
         /// </summary>
         public void RefreshGraph(object param)
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < SeriesCount; i++)
             {
                 var serie = (LineSeries)SeriesGraph[i];
                 serie.Stroke = new System.Windows.Media.SolidColorBrush(ParamFresnel.ColorList[i]);
@@ -1064,7 +1064,7 @@ namespace FenroTec.ViewModels
         /// </summary>
         private void LoadFromDocs()
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < SeriesCount; i++)
             {
                 int idx = i;
                 Application.Current.Dispatcher.Invoke(() =>
@@ -1764,8 +1764,8 @@ namespace FenroTec.ViewModels
             chart.YAxis.MaximumScale = limitV;
             chart.YAxis.MajorTick = limitV / 10;
 
-            MigraDoc.DocumentObjectModel.Color[] Colors = new MigraDoc.DocumentObjectModel.Color[6];
-            for (int i = 0; i < 6; i++)
+            MigraDoc.DocumentObjectModel.Color[] Colors = new MigraDoc.DocumentObjectModel.Color[SeriesCount];
+            for (int i = 0; i < SeriesCount; i++)
             {
                 System.Windows.Media.Color smColor = ParamFresnel.ColorList[i];
                 Colors[i] = new MigraDoc.DocumentObjectModel.Color(smColor.R, smColor.G, smColor.B);
@@ -1773,8 +1773,8 @@ namespace FenroTec.ViewModels
 
             String[] Labels = new string[] { "V1", "V2", "V3", "I1", "I2", "I3" };
 
-            MigraDoc.DocumentObjectModel.Shapes.Charts.Series[] series = new MigraDoc.DocumentObjectModel.Shapes.Charts.Series[6];
-            for (int i = 0; i < 6; i++)
+            MigraDoc.DocumentObjectModel.Shapes.Charts.Series[] series = new MigraDoc.DocumentObjectModel.Shapes.Charts.Series[SeriesCount];
+            for (int i = 0; i < SeriesCount; i++)
             {
                 // series[i] exists only for active channels. The filling loops below check
                 // ActiveList the same way before using it.
@@ -2730,7 +2730,7 @@ namespace FenroTec.ViewModels
                 AjustageDoc = ctx.Ajustage;
                 ContextComment = ctx.Comment;
                 SelectedCOMPort = ctx.COMPort;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < SeriesCount; i++)
                 {
                     OndeDocs[i] = ctx.Ondes[i];
                     // Short sample lists are padded to 200, because LoadFromDocs and the report
@@ -2951,7 +2951,7 @@ namespace FenroTec.ViewModels
             { CmdHashAJx, 14 }
         };
 
-        private OndeDoc[] OndeDocs = new OndeDoc[6];
+        private OndeDoc[] OndeDocs = new OndeDoc[SeriesCount];
 
         /// <summary>
         /// Sized to the longest frame in CommandLengths (F0x, 418 bytes), so every frame fits from
@@ -3023,7 +3023,7 @@ namespace FenroTec.ViewModels
                 {
                     // Unknown command - clear buffer
                     SerialPort.ReadExisting();
-                    Array.Clear(RcvBuffer, 0, 418);
+                    Array.Clear(RcvBuffer, 0, RcvBuffer.Length);
                     cmdHash = 0;
                 }
             }
@@ -3104,7 +3104,7 @@ namespace FenroTec.ViewModels
             }
 
             // Past 300 frames the ring holds the last 300, so only the filled slots are averaged.
-            AvgFramesReceived = Math.Min(AvgFramesReceived, 300);
+            AvgFramesReceived = Math.Min(AvgFramesReceived, ArrayMesures.Length);
 
             AvgMesuresDoc = new MesuresDoc();
 
