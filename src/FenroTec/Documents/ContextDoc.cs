@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 
 namespace FenroTec.Documents
-{    public class ContextDoc
-     {
-        /// <summary>
-        /// Groups every part of a session (settings, readings, averages, waveforms and contacts) so
-        /// it can be stored and restored together.
-        /// </summary>
+{
+    /// <summary>
+    /// Groups every part of a session (settings, readings, averages, waveforms and contacts) so
+    /// it can be stored and restored together.
+    /// </summary>
+    public class ContextDoc
+    {
         public DateTime Date {get; set;}
         public string Comment {get; set;}
         public string COMPort {get; set;}
